@@ -51,4 +51,14 @@ public class ProcessRowVmTests
         Assert.NotSame(first[1], row.ServiceRows[1]);
         Assert.Equal("C", row.ServiceRows[1].ServiceName);
     }
+
+    [Fact]
+    public void ImagePath_IsTheExecutable_OrAccessDeniedForAMissingProcess()
+    {
+        var self = new ProcessRowVm { Pid = (uint)Environment.ProcessId, ImageName = "dotnet" };
+        var missing = new ProcessRowVm { Pid = 0x7FFFFFF0, ImageName = "gone" };
+
+        Assert.Equal(Environment.ProcessPath, self.ImagePath);
+        Assert.Equal("(access denied)", missing.ImagePath);
+    }
 }
