@@ -22,6 +22,88 @@ public sealed class ProcessCollector : IDisposable
 
     private readonly record struct ThreadTime(long Ticks, int Generation);
 
+    /// <summary>One pass over every process: figures since the previous pass, services attributed,
+    /// and the system's process, thread and handle counts and CPU.</summary>
+    public List<ProcessEntry> Collect(SystemStats system, double intervalSeconds)
+    {
+        var list = new List<ProcessEntry>();
+        if (!Query())
+        {
+            return list;
+        }
+
+        _generation++;
+        var capacity = intervalSeconds * TimeSpan.TicksPerSecond * _cores;
+        var processSize = Marshal.SizeOf<NativeMethods.SystemProcessInformation>();
+        var threadSize = Marshal.SizeOf<NativeMethods.SystemThreadInformation>();
+        var offset = 0;
+        while (true)
+        {
+            var record = _buffer + offset;
+            var info = Marshal.PtrToStructure<NativeMethods.SystemProcessInformation>(record);
+            var pid = (uint)info.UniqueProcessId;
+            var entry = new ProcessEntry
+            {
+                Pid = pid,
+                ParentPid = (uint)info.InheritedFromUniqueProcessId,
+                StartTime = info.CreateTime,
+                // Windows gives the idle process no name.
+                ImageName = pid == 0 ? "System Idle Process"
+                    : Marshal.PtrToStringUni(info.ImageName.Buffer, info.ImageName.Length / 2),
+                WorkingSet = (ulong)info.WorkingSetSize,
+                PrivateBytes = (ulong)info.PrivatePageCount,
+                ThreadCount = info.NumberOfThreads,
+                HandleCount = info.HandleCount,
+                SessionId = info.SessionId,
+            };
+
+            var times = new ProcTimes(info.KernelTime + info.UserTime, info.ReadTransferCount, info.WriteTransferCount);
+            if (_prevProcess.TryGetValue(entry.Key, out var prev) && capacity > 0)
+            {
+                entry.CpuPercent = (times.Cpu - prev.Cpu) * 100.0 / capacity;
+                entry.ReadBytesPerSec = (times.Read - prev.Read) / intervalSeconds;
+                entry.WriteBytesPerSec = (times.Write - prev.Write) / intervalSeconds;
+            }
+            _prevProcess[entry.Key] = times;
+
+            if (_services.ByProcess.TryGetValue(pid, out var services))
+            {
+                entry.Services.AddRange(services);
+                var samples = new List<ServiceCatalog.ThreadSample>((int)info.NumberOfThreads);
+                for (var i = 0; i < info.NumberOfThreads; i++)
+                {
+                    var thread = Marshal.PtrToStructure<NativeMethods.SystemThreadInformation>(
+                        record + processSize + i * threadSize);
+                    var tid = (ulong)thread.ClientId.UniqueThread;
+                    var ticks = thread.KernelTime + thread.UserTime;
+                    var delta = _prevThread.TryGetValue(tid, out var was) ? ticks - was.Ticks : 0;
+                    _prevThread[tid] = new ThreadTime(ticks, _generation);
+                    samples.Add(new ServiceCatalog.ThreadSample(thread.StartAddress, delta));
+                }
+                entry.UnattributedCpuPercent = _services.Attribute(pid, entry.Services, samples, intervalSeconds, _cores);
+            }
+
+            list.Add(entry);
+            system.ThreadCount += entry.ThreadCount;
+            system.HandleCount += entry.HandleCount;
+            if (pid != 0)
+            {
+                system.CpuPercent += entry.CpuPercent;
+            }
+
+            if (info.NextEntryOffset == 0)
+            {
+                break;
+            }
+            offset += (int)info.NextEntryOffset;
+        }
+
+        system.ProcessCount = (uint)list.Count;
+        system.CpuPercent = Math.Min(system.CpuPercent, 100);
+        Prune(list);
+        return list;
+    }
+
     /// <summary>Keeps the previous-sample dictionaries bounded: once they are much larger than the
     /// live process set, drop any key whose process is gone (pid reuse and exited processes otherwise
     /// leave dead entries forever).</summary>

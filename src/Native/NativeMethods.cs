@@ -14,6 +14,78 @@ public static class NativeMethods
 
     // ---- ntdll ----
 
+    [StructLayout(LayoutKind.Sequential)]
+    public struct UnicodeString
+    {
+        public ushort Length;
+        public ushort MaximumLength;
+        public IntPtr Buffer;
+    }
+
+    /// <summary>SYSTEM_PROCESS_INFORMATION (0x100 bytes on 64-bit); its threads follow it.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct SystemProcessInformation
+    {
+        public uint NextEntryOffset;
+        public uint NumberOfThreads;
+        public long WorkingSetPrivateSize;
+        public uint HardFaultCount;
+        public uint NumberOfThreadsHighWatermark;
+        public ulong CycleTime;
+        public long CreateTime;
+        public long UserTime;
+        public long KernelTime;
+        public UnicodeString ImageName;
+        public int BasePriority;
+        public IntPtr UniqueProcessId;
+        public IntPtr InheritedFromUniqueProcessId;
+        public uint HandleCount;
+        public uint SessionId;
+        public UIntPtr UniqueProcessKey;
+        public UIntPtr PeakVirtualSize;
+        public UIntPtr VirtualSize;
+        public uint PageFaultCount;
+        public UIntPtr PeakWorkingSetSize;
+        public UIntPtr WorkingSetSize;
+        public UIntPtr QuotaPeakPagedPoolUsage;
+        public UIntPtr QuotaPagedPoolUsage;
+        public UIntPtr QuotaPeakNonPagedPoolUsage;
+        public UIntPtr QuotaNonPagedPoolUsage;
+        public UIntPtr PagefileUsage;
+        public UIntPtr PeakPagefileUsage;
+        public UIntPtr PrivatePageCount;
+        public long ReadOperationCount;
+        public long WriteOperationCount;
+        public long OtherOperationCount;
+        public long ReadTransferCount;
+        public long WriteTransferCount;
+        public long OtherTransferCount;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct ClientId
+    {
+        public IntPtr UniqueProcess;
+        public IntPtr UniqueThread;
+    }
+
+    /// <summary>SYSTEM_THREAD_INFORMATION (0x50 bytes on 64-bit).</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct SystemThreadInformation
+    {
+        public long KernelTime;
+        public long UserTime;
+        public long CreateTime;
+        public uint WaitTime;
+        public IntPtr StartAddress;
+        public ClientId ClientId;
+        public int Priority;
+        public int BasePriority;
+        public uint ContextSwitches;
+        public uint ThreadState;
+        public uint WaitReason;
+    }
+
     [DllImport("ntdll.dll")]
     public static extern int NtQuerySystemInformation(int infoClass, IntPtr buffer, uint length, out uint returnLength);
 
@@ -63,6 +135,23 @@ public static class NativeMethods
 
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
     public static extern bool QueryFullProcessImageNameW(IntPtr process, uint flags, char[] name, ref uint size);
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct MemoryStatusEx
+    {
+        public uint dwLength;
+        public uint dwMemoryLoad;
+        public ulong ullTotalPhys;
+        public ulong ullAvailPhys;
+        public ulong ullTotalPageFile;
+        public ulong ullAvailPageFile;
+        public ulong ullTotalVirtual;
+        public ulong ullAvailVirtual;
+        public ulong ullAvailExtendedVirtual;
+    }
+
+    [DllImport("kernel32.dll")]
+    public static extern bool GlobalMemoryStatusEx(ref MemoryStatusEx status);
 
     // ---- psapi ----
 
