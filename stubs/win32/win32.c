@@ -81,10 +81,8 @@ static int read_stat(const char *path, struct stat_fields *st)
     return 1;
 }
 
-static long long ticks_per_second(void) { return sysconf(_SC_CLK_TCK); }
-
 /* 100 ns units from clock ticks. */
-static long long ticks_to_100ns(long long ticks) { return ticks * 10000000LL / ticks_per_second(); }
+static long long ticks_to_100ns(long long ticks) { return ticks * 10000000LL / sysconf(_SC_CLK_TCK); }
 
 static long long boot_time(void)
 {
@@ -265,21 +263,6 @@ static struct service *read_services(int *n)
     return list;
 }
 
-static void from_utf16(const WCHAR *w, char *out, size_t size)
-{
-    size_t n = 0;
-    for (; w && *w && n + 4 < size; w++) {
-        uint32_t c = *w;
-        if (c >= 0xD800 && c < 0xDC00 && w[1] >= 0xDC00 && w[1] < 0xE000)
-            c = 0x10000 + ((c - 0xD800) << 10) + (*++w - 0xDC00);
-        if (c < 0x80) out[n++] = (char)c;
-        else if (c < 0x800) { out[n++] = 0xC0 | c >> 6; out[n++] = 0x80 | (c & 0x3F); }
-        else if (c < 0x10000) { out[n++] = 0xE0 | c >> 12; out[n++] = 0x80 | (c >> 6 & 0x3F); out[n++] = 0x80 | (c & 0x3F); }
-        else { out[n++] = 0xF0 | c >> 18; out[n++] = 0x80 | (c >> 12 & 0x3F); out[n++] = 0x80 | (c >> 6 & 0x3F); out[n++] = 0x80 | (c & 0x3F); }
-    }
-    out[n] = 0;
-}
-
 void *OpenSCManagerW(const WCHAR *machine, const WCHAR *database, DWORD access)
 {
     return calloc(1, sizeof(struct sc_handle));
@@ -329,15 +312,19 @@ BOOL EnumServicesStatusExW(void *scm, int32_t info_level, DWORD service_type, DW
     return 1;
 }
 
+static WCHAR lower(WCHAR c) { return c >= 'A' && c <= 'Z' ? c | 0x20 : c; }
+
 void *OpenServiceW(void *scm, const WCHAR *name, DWORD access)
 {
-    char wanted[256];
-    from_utf16(name, wanted, sizeof wanted);
     int n;
     struct service *all = read_services(&n);
     struct sc_handle *h = NULL;
     for (int i = 0; i < n && !h; i++) {
-        if (strcasecmp(all[i].name, wanted) == 0) {
+        WCHAR known[256];
+        to_utf16(all[i].name, known);
+        size_t k = 0; /* service names compare without regard to case */
+        while (known[k] && lower(known[k]) == lower(name[k])) k++;
+        if (!known[k] && !name[k]) {
             h = calloc(1, sizeof *h);
             snprintf(h->name, sizeof h->name, "%s", all[i].name);
         }
