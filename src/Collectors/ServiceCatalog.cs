@@ -296,7 +296,7 @@ public sealed class ServiceCatalog : IDisposable
         {
             if (!string.IsNullOrEmpty(s.ServiceDllName))
             {
-                byModule[s.ServiceDllName!] = s;
+                byModule[s.ServiceDllName] = s;
             }
         }
 
