@@ -50,8 +50,8 @@ public sealed class ProcessCollector : IDisposable
                 // Windows gives the idle process no name.
                 ImageName = pid == 0 ? "System Idle Process"
                     : Marshal.PtrToStringUni(info.ImageName.Buffer, info.ImageName.Length / 2),
-                WorkingSet = (ulong)info.WorkingSetSize,
-                PrivateBytes = (ulong)info.PrivatePageCount,
+                WorkingSet = info.WorkingSetSize,
+                PrivateBytes = info.PrivatePageCount,
                 ThreadCount = info.NumberOfThreads,
                 HandleCount = info.HandleCount,
                 SessionId = info.SessionId,
